@@ -45,10 +45,10 @@ public static class CardPainter {
 
     // Panel width before scaling, by kind and tier.
     public static float CardWidth(Obituary o) {
-        // Singles widen by tier: Sign 330, Normal 370, Grand 410, any other tier 450.
+        // Singles widen by tier: Infant 330, Normal 370, Grand 410, any other tier 450.
         if (o.Kind == CardKind.Notice) return 350;
         if (o.Kind != CardKind.Single) return 410;   // joint, summary
-        return o.Tier == Tier.Sign ? 330 : o.Tier == Tier.Normal ? 370 : o.Tier == Tier.Grand ? 410 : 450;
+        return o.Tier == Tier.Infant ? 330 : o.Tier == Tier.Normal ? 370 : o.Tier == Tier.Grand ? 410 : 450;
     }
 
     // Wrap one line at whole words. A single word wider than the line is split at a
@@ -147,10 +147,10 @@ public static class CardPainter {
     private static Color HeaderColor(Obituary o) {
         if (o.Kind == CardKind.Notice) return Dim;
         if (o.Kind != CardKind.Single) return Glyphs.Gold;
-        return o.Tier == Tier.Sign ? Dim : (o.Tier == Tier.Normal ? Soft : Glyphs.Gold);
+        return o.Tier == Tier.Infant ? Dim : (o.Tier == Tier.Normal ? Soft : Glyphs.Gold);
     }
 
-    // Flower count: joint 2-9 by its count, summary 5, State 7, Grand 3, Normal/Sign none;
+    // Flower count: joint 2-9 by its count, summary 5, State 7, Grand 3, Normal/Infant none;
     // notice none.
     private static int Flowers(Obituary o) {
         if (o.Kind == CardKind.Joint) return Math.Min(9, Math.Max(2, o.Count));
@@ -327,7 +327,7 @@ public static class CardPainter {
         } else if (o.Kind == CardKind.Summary) {
             Glyphs.Wreath(g, icon);
         } else {
-            // Sign and Normal singles and notices; a notice always uses the Normal stone.
+            // Infant and Normal singles and notices; a notice always uses the Normal stone.
             Glyphs.Tombstone(g, icon, o.Kind == CardKind.Single ? o.Tier : Tier.Normal, o.Anonymous);
         }
     }

@@ -27,7 +27,7 @@ namespace WindowFuneral
             this.yard = yard;
             // Layout numbers are written for 96 DPI. At 144 DPI s is 1.5, so the 1040-pixel width
             // becomes 1560.
-            s = DeviceDpi / 96f;
+            using (Graphics g = CreateGraphics()) s = g.DpiX / 96f;
             Text = "창 장례식장 — 추모 공원";
             // If reading the executable's icon fails, the form keeps its default icon.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
