@@ -77,8 +77,8 @@ namespace WindowFuneral
             o.Bio = BioOf(d);
             o.Flavor = flavor ?? "";
             // One note at most: the card is a glance, the park keeps the rest.
-            if (d.Survivors > 0) o.Notes.Add("같은 앱의 창 " + Wording.Count(d.Survivors) + "개가 남아 배웅했다.");
-            else if (d.Old) o.Notes.Add("켜기 전부터 열려 있어 태어난 때는 모른다.");
+            if (d.Survivors > 0) o.Notes.Add(Mourners(d));
+            else if (d.Old) o.Notes.Add(MissedBirth);
             o.Hold = d.Tier == Tier.Infant ? 5 : d.Tier == Tier.Normal ? 7 : d.Tier == Tier.Grand ? 9 : 12;
             return o;
         }
@@ -172,6 +172,9 @@ namespace WindowFuneral
             return Wording.Age(d.Age) + (d.Old ? " 이상" : "");
         }
 
+        private const string MissedBirth = "켜기 전부터 열려 있어 태어난 때는 모른다.";
+        private static string Mourners(Death d) { return "같은 앱의 창 " + Wording.Count(d.Survivors) + "개가 남아 배웅했다."; }
+
         public static List<string> NotesOf(Death d)
         {
             List<string> notes = new List<string>();
@@ -181,8 +184,8 @@ namespace WindowFuneral
             if (d.Calls > 0) counts.Add("부름 " + Wording.Count(d.Calls) + "번");
             if (d.Focus >= 1) counts.Add("맨 앞에 머문 시간 " + Wording.Age(d.Focus));
             if (counts.Count > 0) notes.Add(string.Join(" · ", counts.ToArray()));
-            if (d.Survivors > 0) notes.Add("같은 앱의 창 " + Wording.Count(d.Survivors) + "개가 남아 배웅했다.");
-            if (d.Old) notes.Add("켜기 전부터 열려 있어 태어난 때는 모른다.");
+            if (d.Survivors > 0) notes.Add(Mourners(d));
+            if (d.Old) notes.Add(MissedBirth);
             return notes;
         }
     }

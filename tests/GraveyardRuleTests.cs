@@ -7,12 +7,12 @@ namespace WindowFuneral.Tests
 {
 	public class GraveyardRuleTests : IDisposable
 	{
-		readonly string dir = Path.Combine(Path.GetTempPath(), "wf-yard-" + Guid.NewGuid().ToString("N"));
+		readonly Run run = new Run();
 		static readonly DateTime Day1 = new DateTime(2024, 5, 1), Day2 = new DateTime(2024, 5, 2);
 
 		public void Dispose()
 		{
-			if (Directory.Exists(dir)) Directory.Delete(dir, true);
+			run.Dispose();
 		}
 
 		static Grave G(DateTime day, string name, double age, long group, int renames = 0, int calls = 0)
@@ -69,7 +69,7 @@ namespace WindowFuneral.Tests
 		[Fact]
 		public void DamagedLinesAreSkippedAndGoodOnesRead()
 		{
-			Graveyard y = new Graveyard(dir);
+			Graveyard y = new Graveyard(run.Dir);
 			Assert.True(y.Bury(new List<Grave> { G(Day1, "good1", 10, 0), G(Day1, "good2", 20, 0) }));
 			Grave bad = G(Day1, "bad", 30, 0);
 			string[] lines =
@@ -80,7 +80,7 @@ namespace WindowFuneral.Tests
 				Damage(bad, 3, "-5"),
 				Damage(G(Day1, "nobirth", 40, 0), 2, "garbage"),
 			};
-			File.AppendAllText(Path.Combine(dir, "2024-05-01.tsv"), string.Join("\r\n", lines));
+			File.AppendAllText(Path.Combine(run.Dir, "2024-05-01.tsv"), string.Join("\r\n", lines));
 			List<Grave> got = y.Day(Day1);
 			Assert.Equal(3, got.Count);
 			Assert.Equal("good1 good2 nobirth", got[0].Life.Name + " " + got[1].Life.Name + " " + got[2].Life.Name);
@@ -91,7 +91,7 @@ namespace WindowFuneral.Tests
 		[Fact]
 		public void UnburyRemovesOnlyThatGroup()
 		{
-			Graveyard y = new Graveyard(dir);
+			Graveyard y = new Graveyard(run.Dir);
 			y.Bury(new List<Grave> { G(Day1, "a", 10, 5), G(Day1, "b", 10, 5), G(Day1, "c", 10, 6), G(Day1, "d", 10, 0) });
 			Assert.False(y.Unbury(Day1, 0));
 			Assert.True(y.Has(Day1, 5));
@@ -106,7 +106,7 @@ namespace WindowFuneral.Tests
 		[Fact]
 		public void DaysSumAndClearKeepToOwnFiles()
 		{
-			Graveyard y = new Graveyard(dir);
+			Graveyard y = new Graveyard(run.Dir);
 			Assert.Empty(y.Days());
 			// Day2 is newer, so its graves are seen first and win ties.
 			y.Bury(new List<Grave>
@@ -114,8 +114,8 @@ namespace WindowFuneral.Tests
 				G(Day1, "older", 14400, 0, 3, 5), G(Day1, "infant", 59, 0), G(Day1, "normal", 60, 0),
 				G(Day2, "newer", 14400, 0, 2, 5), G(Day2, "grand", 3600, 0),
 			});
-			File.WriteAllText(Path.Combine(dir, "notes.tsv"), Graveyard.Format(G(Day1, "foreign", 9, 0)));
-			File.WriteAllText(Path.Combine(dir, "2024-05-03.tsv"), "junk\r\n");
+			File.WriteAllText(Path.Combine(run.Dir, "notes.tsv"), Graveyard.Format(G(Day1, "foreign", 9, 0)));
+			File.WriteAllText(Path.Combine(run.Dir, "2024-05-03.tsv"), "junk\r\n");
 			List<DayInfo> days = y.Days();
 			Assert.Equal(2, days.Count);
 			Assert.Equal(Day2, days[0].Day);
@@ -135,7 +135,7 @@ namespace WindowFuneral.Tests
 
 			Assert.Equal(3, y.Clear());
 			Assert.Empty(y.Days());
-			Assert.True(File.Exists(Path.Combine(dir, "notes.tsv")));
+			Assert.True(File.Exists(Path.Combine(run.Dir, "notes.tsv")));
 		}
 	}
 }

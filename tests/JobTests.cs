@@ -26,14 +26,14 @@ namespace WindowFuneral.Tests
                 Dictionary<string, string> env = new Dictionary<string, string> {
                     { "HOME", home }, { "TMPDIR", tmp }, { "TEMP", tmp }, { "TMP", tmp }, { "XDG_DATA_HOME", null } };
                 string settings = Path.Combine(home, ".local", "share", "WindowFuneral", "settings.txt");
-                string run_ = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
+                string runValues = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
                 Process p = run.Start(env);
                 try
                 {
                     Assert.True(Run.Until(() => File.Exists(settings) && File.ReadAllText(settings).Contains("welcomed=true"), 40), "settings never saved");
                     string text = File.ReadAllText(settings);
                     Assert.Contains("autostart=done", text);
-                    Assert.True(File.Exists(run_) && File.ReadAllText(run_).Contains("WindowFuneral"), "no Run value");
+                    Assert.True(File.Exists(runValues) && File.ReadAllText(runValues).Contains("WindowFuneral"), "no Run value");
                     Assert.False(p.HasExited);
                 }
                 finally { if (!p.HasExited) p.Kill(); p.Dispose(); }

@@ -192,10 +192,9 @@ namespace WindowFuneral.Tests
         [Fact]
         public void SavedSettingsReadBackAndMissingOnesAreFresh()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "wf-" + Guid.NewGuid().ToString("N"));
-            try
+            using (Run run = new Run())
             {
-                string path = Path.Combine(dir, "sub", "settings.txt");
+                string path = Path.Combine(run.Dir, "sub", "settings.txt");
                 Settings s = Settings.Load(path);
                 Assert.True(s.Fresh);
                 Assert.Equal(18, s.SummaryHour);
@@ -214,7 +213,6 @@ namespace WindowFuneral.Tests
                 Assert.Equal("2026-12-15", r.SummaryDay);
                 Assert.Equal(AutostartMark.Pending, r.AutostartState);
             }
-            finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         }
     }
 

@@ -190,8 +190,8 @@ namespace WindowFuneral.Tests
 		[Fact]
 		public void AutostartApplySpendsTheOfferOnce()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "wf-auto-" + Guid.NewGuid().ToString("N"));
-			string path = Path.Combine(dir, "settings.txt");
+			Run run = new Run();
+			string path = Path.Combine(run.Dir, "settings.txt");
 			int asked = 0, enabled = 0;
 			bool exists = false;
 			Func<bool> ask = () => { asked++; return exists; };
@@ -238,7 +238,7 @@ namespace WindowFuneral.Tests
 			}
 			finally
 			{
-				Directory.Delete(dir, true);
+				run.Dispose();
 			}
 		}
 
