@@ -114,11 +114,12 @@ namespace WindowFuneral
 			return g;
 		}
 
-		/// <summary>Adds graves to the day's file. True: all written. False: nothing removed; the app retries at the next save.</summary>
+		/// <summary>Adds graves to the day's file. True: all written. False: the graves not written stay in the list; the app retries at the next save.</summary>
 		public bool Bury(IList<Grave> graves)
 		{
 			// Nothing to write counts as success.
 			if (graves == null || graves.Count == 0) return true;
+			List<string> written = new List<string>();
 			try
 			{
 				Directory.CreateDirectory(folder);
@@ -138,11 +139,18 @@ namespace WindowFuneral
 					sb.Append(Format(g)).Append("\r\n");
 				}
 				foreach (KeyValuePair<string, StringBuilder> e in files)
+				{
 					File.AppendAllText(e.Key, e.Value.ToString(), new UTF8Encoding(false));
+					written.Add(e.Key);
+				}
 				return true;
 			}
-			catch (IOException) { return false; }
-			catch (UnauthorizedAccessException) { return false; }
+			catch (IOException) { }
+			catch (UnauthorizedAccessException) { }
+			// A day already written leaves the list, so the retry doesn't bury its graves twice.
+			for (int i = graves.Count - 1; i >= 0; i--)
+				if (written.Contains(FileOf(graves[i].Life.Died))) graves.RemoveAt(i);
+			return false;
 		}
 
 		/// <summary>All graves of one day, in the order of the file.    Empty: no file or no good records.</summary>

@@ -170,7 +170,8 @@ namespace WindowFuneral
                 foreach (Death tab in Samples.Tabs())
                 {
                     // Moving the tabs back one day gives the day list a second entry besides
-                    // today.
+                    // today. Birth moves with death, so each still lives its own span.
+                    tab.Born = tab.Born.AddDays(-1);
                     tab.Died = tab.Died.AddDays(-1);
                     old.Add(new Grave { Life = tab, Flavor = eulogy.Flavor(tab) });
                 }
