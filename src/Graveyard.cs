@@ -1,14 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Collections;                 // ArrayList, Hashtable
-using System.Collections.Specialized;     // StringDictionary
-using System.Collections.Generic;         // List<T>, Dictionary<…>, Queue<…>
+using System.Collections.Generic;
 using System.Globalization;
 namespace WindowFuneral
 {

@@ -57,7 +57,7 @@ namespace WindowFuneral
             // per pixel, so a 300-pixel row takes 1200 bytes; at 32 bits a row is always
             // DWORD-aligned.
             bitmap = new Bitmap(wanted.Width, wanted.Height, wanted.Width * 4,
-                System.Drawing.Imaging.PixelFormat.Format32bppPArgb, pixels);
+                PixelFormat.Format32bppPArgb, pixels);
             graphics = Graphics.FromImage(bitmap);
             size = wanted;
         }

@@ -1,11 +1,5 @@
 using System;
-using System.Windows.Forms;
-using System.Drawing.Drawing2D;
-using System.Collections;                 // ArrayList, Hashtable
-using System.Security.Cryptography;
-using System.Collections.Specialized;     // StringDictionary
-using System.Collections.Generic;         // List<T>, Dictionary<…>, Queue<…>
-using System.Drawing.Imaging;             // ImageFormat, ColorMatrix, ColorMap, ImageAttributes
+using System.Collections.Generic;
 
 namespace WindowFuneral
 {

@@ -5,8 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Globalization;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace WindowFuneral
 {
@@ -255,7 +253,6 @@ namespace WindowFuneral
             using (Font nameFont = new Font("Malgun Gothic", nameSize, FontStyle.Bold, GraphicsUnit.Pixel))
             using (Font ageFont = new Font("Malgun Gothic", (tier == Tier.Infant ? 9f : 10f) * s, FontStyle.Regular, GraphicsUnit.Pixel))
             using (SolidBrush carved = new SolidBrush(Carved))
-            using (SolidBrush carvedAge = new SolidBrush(Carved))
             using (StringFormat sf = (StringFormat)StringFormat.GenericTypographic.Clone())
             {
                 sf.Alignment = StringAlignment.Center;
@@ -275,7 +272,7 @@ namespace WindowFuneral
                     g.DrawString(item, nameFont, carved, new RectangleF(r.X, last, r.Width, line + 2), sf);
                     last += line;
                 }
-                g.DrawString(Wording.Age(d.Age), ageFont, carvedAge, new RectangleF(r.X, r.Bottom - ageH - 6 * s, r.Width, ageH + 2), sf);
+                g.DrawString(Wording.Age(d.Age), ageFont, carved, new RectangleF(r.X, r.Bottom - ageH - 6 * s, r.Width, ageH + 2), sf);
             }
 
             // Grass and flowers sit on the platform for State stones, 10 units below the stone.

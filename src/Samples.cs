@@ -61,10 +61,9 @@ namespace WindowFuneral
             }
             // Every tab shares group 7, so the five are buried as one group. The single windows
             // keep the default group.
-            long g = 7;
             foreach (Death t in Tabs())
             {
-                list.Add(new Grave { Life = t, Flavor = eulogy.Flavor(t), Group = g });
+                list.Add(new Grave { Life = t, Flavor = eulogy.Flavor(t), Group = 7 });
             }
             return list;
         }

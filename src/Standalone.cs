@@ -3,10 +3,8 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using System.Globalization;
-using System.Security.Principal;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 
 namespace WindowFuneral
 {
@@ -54,8 +52,7 @@ namespace WindowFuneral
             // propagate.
             if (s == null) { s = new Scan(); s.Unreadable = true; }
             Rectangle work, mon; float scale;
-            if (Native.MonitorOf(IntPtr.Zero, out mon, out work, out scale)) { }
-            else work = Screen.PrimaryScreen.WorkingArea;
+            if (!Native.MonitorOf(IntPtr.Zero, out mon, out work, out scale)) work = Screen.PrimaryScreen.WorkingArea;
             s.Work = work; s.Scale = scale;
             return s;
         }

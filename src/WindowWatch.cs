@@ -36,8 +36,6 @@ namespace WindowFuneral
         /// </summary>
         public List<long> Lingering = new List<long>();
         public float Scale = 1f;
-
-        public Scan() { }
     }
 
     /// <summary>
@@ -89,7 +87,7 @@ namespace WindowFuneral
         static readonly uint OwnPid = (uint)Process.GetCurrentProcess().Id;
 
         readonly uint onlyPid;
-        readonly Dictionary<long, LiveSource.Proc> byWindow = new Dictionary<long, LiveSource.Proc>();
+        readonly Dictionary<long, Proc> byWindow = new Dictionary<long, Proc>();
         /// <summary>
         /// Keyed by executable path, compared without case as Windows paths are.
         /// </summary>
@@ -115,7 +113,7 @@ namespace WindowFuneral
 
             HashSet<long> alive = new HashSet<long>();
             // Rebuilt each beat, so handles of vanished windows fall away instead of lingering here.
-            Dictionary<long, LiveSource.Proc> fresh = new Dictionary<long, LiveSource.Proc>();
+            Dictionary<long, Proc> fresh = new Dictionary<long, Proc>();
             foreach (IntPtr h in found)
             {
                 string cls; bool cloaked;
@@ -141,7 +139,7 @@ namespace WindowFuneral
                 alive.Add(key);
             }
             byWindow.Clear();
-            foreach (KeyValuePair<long, LiveSource.Proc> kv in fresh) byWindow[kv.Key] = kv.Value;
+            foreach (KeyValuePair<long, Proc> kv in fresh) byWindow[kv.Key] = kv.Value;
 
             if (tracked != null)
             {
