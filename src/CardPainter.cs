@@ -172,11 +172,11 @@ public static class CardPainter {
         // column.
         float textX = m + pad + 64 * s, textW = inner - 64 * s;
         // Only single cards get the quoted one-line name and the larger name size.
-        bool headlinePassed = o.Kind == CardKind.Single;
+        bool single = o.Kind == CardKind.Single;
 
         // Measure first into runs; paint them once the card's height is known.
         using (Font header = new Font("Malgun Gothic", 11.5f * s, FontStyle.Bold, GraphicsUnit.Pixel),
-                   person = new Font("Malgun Gothic", (headlinePassed ? 16.5f : 15.5f) * s, FontStyle.Bold, GraphicsUnit.Pixel),
+                   person = new Font("Malgun Gothic", (single ? 16.5f : 15.5f) * s, FontStyle.Bold, GraphicsUnit.Pixel),
                    meta = new Font("Malgun Gothic", 12.5f * s, FontStyle.Regular, GraphicsUnit.Pixel),
                    body = new Font("Malgun Gothic", 13.5f * s, FontStyle.Regular, GraphicsUnit.Pixel),
                    flavor = new Font("Malgun Gothic", 13f * s, FontStyle.Regular, GraphicsUnit.Pixel)) {
@@ -195,7 +195,7 @@ public static class CardPainter {
                 runs.Add(new Run { Text = o.Header, Font = header, Color = HeaderColor(o), X = textX, Y = y });
                 y += header.GetHeight(probe) + 4 * s;
                 float nameLine = person.GetHeight(probe) * 1.08f;
-                if (headlinePassed) {
+                if (single) {
                     // A single card's name is quoted on one line, pulled left by the opening bracket.
                     string name = FitMiddle(probe, "「" + o.Name + "」", person, textW + 4 * s);
                     runs.Add(new Run { Text = name, Font = person, Color = Ink, X = textX - 4 * s, Y = y });

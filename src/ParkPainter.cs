@@ -114,7 +114,7 @@ namespace WindowFuneral
 
             // Clip and scroll apply only to the grave zone. Once the state is restored, the detail
             // panel is drawn in fixed view coordinates over the bottom Reserved pixels.
-            GraphicsState after = g.Save();
+            GraphicsState saved = g.Save();
             int zone = Math.Max(1, view.Height - v.Reserved);
             g.SetClip(new Rectangle(0, 0, view.Width, zone));
             g.TranslateTransform(0, -v.ScrollY);
@@ -136,7 +136,7 @@ namespace WindowFuneral
             }
             if (count == 0) DrawEmpty(g, view.Width, s);
 
-            g.Restore(after);
+            g.Restore(saved);
             if (v.Detail != null)
             {
                 using (SolidBrush panel = new SolidBrush(Color.FromArgb(255, 15, 17, 28)))
@@ -164,12 +164,12 @@ namespace WindowFuneral
                 g.FillEllipse(cover, sx - d * 0.3f, sy - d * 0.12f, d, d);
                 // X is a percentage of the view width and y is in scaled pixels. Every third star
                 // is drawn larger.
-                int[] starAt = { 31, 52, 64, 78, 90, 44, 71 };
+                int[] starX = { 31, 52, 64, 78, 90, 44, 71 };
                 int[] starY = { 14, 30, 9, 26, 44, 52, 58 };
-                for (int i = 0; i < starAt.Length; i++)
+                for (int i = 0; i < starX.Length; i++)
                 {
                     float sz = (i % 3 == 0 ? 2.2f : 1.4f) * s;
-                    g.FillEllipse(star, width * starAt[i] / 100f, starY[i] * s, sz, sz);
+                    g.FillEllipse(star, width * starX[i] / 100f, starY[i] * s, sz, sz);
                 }
             }
             using (Font title = new Font("Malgun Gothic", 18f * s, FontStyle.Bold, GraphicsUnit.Pixel))
@@ -309,10 +309,10 @@ namespace WindowFuneral
         {
             Death d = grave.Life;
             Obituary o = Eulogy.Single(d, grave.Flavor);
-            CultureInfo I = CultureInfo.InvariantCulture;
+            CultureInfo inv = CultureInfo.InvariantCulture;
             // Invariant culture keeps the ":" separator whatever the current culture is. An Old
             // record shows "?" in place of the start time.
-            o.Sub += " · " + (d.Old ? "?" : d.Born.ToString("HH:mm", I)) + "~" + d.Died.ToString("HH:mm", I);
+            o.Sub += " · " + (d.Old ? "?" : d.Born.ToString("HH:mm", inv)) + "~" + d.Died.ToString("HH:mm", inv);
             // Notes from Eulogy.Single are replaced, not added to.
             o.Notes.Clear();
             o.Notes.AddRange(Eulogy.NotesOf(d));

@@ -164,7 +164,7 @@ namespace WindowFuneral
             bool sel = (e.State & DrawItemState.Selected) != 0;
             using (SolidBrush back = new SolidBrush(sel ? Pick : Back))
             using (SolidBrush ink = new SolidBrush(sel ? CardPainter.Ink : CardPainter.Soft))
-            using (SolidBrush dim = new SolidBrush(info.Count == 0 ? CardPainter.Dim : Glyphs.Gold))
+            using (SolidBrush countInk = new SolidBrush(info.Count == 0 ? CardPainter.Dim : Glyphs.Gold))
             using (Font f = new Font("Malgun Gothic", 13f * s, sel ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel))
             using (StringFormat center = new StringFormat())
             {
@@ -177,7 +177,7 @@ namespace WindowFuneral
                 float y = e.Bounds.Y + (e.Bounds.Height - f.GetHeight(e.Graphics)) / 2f;
                 string label = info.Day == DateTime.Today ? "오늘" : ParkPainter.DayShort(info.Day);
                 e.Graphics.DrawString(label, f, ink, e.Bounds.X + 16 * s, y);
-                e.Graphics.DrawString(Wording.Count(info.Count) + "위", f, dim,
+                e.Graphics.DrawString(Wording.Count(info.Count) + "위", f, countInk,
                     new RectangleF(e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 14 * s, e.Bounds.Height), center);
             }
         }
@@ -206,28 +206,28 @@ namespace WindowFuneral
 
             protected override void OnPaint(PaintEventArgs e)
             {
-                float f = Scale;
+                float s = Scale;
                 Graphics g = e.Graphics;
                 g.Clear(Back);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-                Glyphs.Tombstone(g, new RectangleF(12 * f, 10 * f, 40 * f, 40 * f), Tier.Grand, false);
-                using (Font head = new Font("Malgun Gothic", 17 * f, FontStyle.Bold, GraphicsUnit.Pixel))
-                using (Font f2 = new Font("Malgun Gothic", 12 * f, FontStyle.Regular, GraphicsUnit.Pixel))
+                Glyphs.Tombstone(g, new RectangleF(12 * s, 10 * s, 40 * s, 40 * s), Tier.Grand, false);
+                using (Font head = new Font("Malgun Gothic", 17 * s, FontStyle.Bold, GraphicsUnit.Pixel))
+                using (Font body = new Font("Malgun Gothic", 12 * s, FontStyle.Regular, GraphicsUnit.Pixel))
                 using (SolidBrush ink = new SolidBrush(CardPainter.Ink))
                 using (SolidBrush dim = new SolidBrush(CardPainter.Dim))
                 using (Pen rule = new Pen(Color.FromArgb(36, 255, 255, 255)))
                 {
-                    g.DrawString("추모 공원", head, ink, 56 * f, 18 * f);
-                    float y = 60 * f;
+                    g.DrawString("추모 공원", head, ink, 56 * s, 18 * s);
+                    float y = 60 * s;
                     foreach (string line in ParkPainter.BoardLines(Totals))
                     {
-                        string shown = CardPainter.FitMiddle(g, line, f2, Width - 28 * f);
-                        g.DrawString(shown, f2, dim, 16 * f, y);
-                        y += f2.GetHeight(g) * 1.3f;
+                        string shown = CardPainter.FitMiddle(g, line, body, Width - 28 * s);
+                        g.DrawString(shown, body, dim, 16 * s, y);
+                        y += body.GetHeight(g) * 1.3f;
                     }
                     // Height - 1 keeps the rule inside the client area.
-                    g.DrawLine(rule, 14 * f, Height - 1, Width - 14 * f, Height - 1);
+                    g.DrawLine(rule, 14 * s, Height - 1, Width - 14 * s, Height - 1);
                 }
             }
         }
@@ -312,7 +312,7 @@ namespace WindowFuneral
             /// The list zone is the client height minus the part the view reserves. Hits and
             /// scrolling use only this zone, which is at least 1 pixel.
             /// </summary>
-            private int Hill { get { return Math.Max(1, ClientSize.Height - view.Reserved); } }
+            private int ListZone { get { return Math.Max(1, ClientSize.Height - view.Reserved); } }
 
             private void Fit()
             {
@@ -320,17 +320,17 @@ namespace WindowFuneral
                 // Whether a bar is needed is judged at full width. The content is then measured
                 // again at the width left beside the bar, because narrower rows can make it
                 // taller.
-                needBar = ParkPainter.ContentHeight(Math.Max(1, ClientSize.Width), count, Scale) > Hill;
+                needBar = ParkPainter.ContentHeight(Math.Max(1, ClientSize.Width), count, Scale) > ListZone;
                 bar.Visible = needBar;
                 int total = ParkPainter.ContentHeight(ViewWidth, count, Scale);
-                int page = Math.Max(1, Hill);
-                maxScroll = Math.Max(0, total - Hill);
+                int page = Math.Max(1, ListZone);
+                maxScroll = Math.Max(0, total - ListZone);
                 // The existing scroll is clamped into the new range, so a shorter list does not
                 // leave it past the end.
                 int keep = Math.Max(0, Math.Min(maxScroll, view.ScrollY));
                 bar.Minimum = 0;
                 // The scroll bar can only reach Maximum - LargeChange + 1, so adding page - 1
-                // makes maxScroll the last reachable value. Content 1000 with a 400 hill gives
+                // makes maxScroll the last reachable value. Content 1000 with a 400-pixel zone gives
                 // maxScroll 600, Maximum 999 and LargeChange 400, so the top Value is 600.
                 bar.Maximum = maxScroll + page - 1;
                 bar.LargeChange = page;
@@ -362,20 +362,19 @@ namespace WindowFuneral
                 Fit();
                 // 상세 카드가 펼쳐진 뒤에도 고른 비석이 보이도록 스크롤을 맞춘다.
                 RectangleF cell = ParkPainter.Cell(index, ViewWidth, Scale);
-                int listZone = Hill;
-                // live is the smallest scroll that shows the cell's bottom, and dead is the
-                // largest that still shows its top. dead is applied last, so the top wins when the
-                // cell is taller than the hill. A cell from 500 to 620 with a 400 hill allows
+                // showBottom is the smallest scroll that shows the cell's bottom, and showTop is the
+                // largest that still shows its top. showTop is applied last, so the top wins when the
+                // cell is taller than the list zone. A cell from 500 to 620 with a 400-pixel zone allows
                 // scroll from 220 to 500.
-                int live = (int)Math.Ceiling(cell.Bottom) - listZone;
-                int dead = (int)cell.Top;
-                if (view.ScrollY < live)
+                int showBottom = (int)Math.Ceiling(cell.Bottom) - ListZone;
+                int showTop = (int)cell.Top;
+                if (view.ScrollY < showBottom)
                 {
-                    view.ScrollY = live;
+                    view.ScrollY = showBottom;
                 }
-                if (view.ScrollY > dead)
+                if (view.ScrollY > showTop)
                 {
-                    view.ScrollY = dead;
+                    view.ScrollY = showTop;
                 }
                 // Fit runs again to clamp the adjusted scroll into range and copy it to the bar.
                 Fit();
@@ -390,7 +389,7 @@ namespace WindowFuneral
             private int Hit(Point p)
             {
                 // Points in the reserved part below the list zone never hit a stone.
-                return p.Y < Hill ? ParkPainter.HitTest(p, ViewWidth, view.Graves, view.ScrollY, Scale) : -1;
+                return p.Y < ListZone ? ParkPainter.HitTest(p, ViewWidth, view.Graves, view.ScrollY, Scale) : -1;
             }
 
             protected override void OnResize(EventArgs e)

@@ -33,9 +33,9 @@ namespace WindowFuneral
             code.Survivors = 1;
             d.Add(code);
             d.Add(Make("다운로드", "파일 탐색기", "explorer", "explorer", 95, 2, 3, 40));
-            Death np = Make("이름을 밝히지 않은 창", "Edge", "msedge", "browser", 480, 5, 2, 300);
-            np.Anonymous = true;
-            d.Add(np);
+            Death anonymous = Make("이름을 밝히지 않은 창", "Edge", "msedge", "browser", 480, 5, 2, 300);
+            anonymous.Anonymous = true;
+            d.Add(anonymous);
             d.Add(Make("주간보고_초안_v3.pptx", "PowerPoint", "powerpnt", "slides", 7500, 3, 22, 3000));
             d.Add(Make("계산기", "계산기", "applicationframehost", "calc", 40, 0, 2, 20));
             d.Add(Make("#잡담", "Slack", "slack", "chat", 18000, 96, 131, 2400));

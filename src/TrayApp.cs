@@ -18,7 +18,7 @@ namespace WindowFuneral
         /// </summary>
         private readonly Settings settings;
         private readonly Options options;
-        private readonly Ledger registry = new Ledger();
+        private readonly Ledger ledger = new Ledger();
         private readonly Director director = new Director();
         private readonly Eulogy eulogy = new Eulogy(LineBook.Builtin(), new Random());
         private readonly IWindowSource source;
@@ -94,16 +94,16 @@ namespace WindowFuneral
                 source = new LiveSource(options.OnlyPid);
                 events = new WinEvents();
                 // Stored by root owner, the same key LiveSource puts in Scan.Foreground.
-                events.Fronted = h => registry.Foreground(LiveSource.RootOf(h), UtcNow);
+                events.Fronted = h => ledger.Foreground(LiveSource.RootOf(h), UtcNow);
                 events.Renamed = h =>
                 {
                     long key = h.ToInt64();
                     // Title changes of windows the ledger does not track are ignored.
-                    if (registry.Tracks(key)) registry.Retitle(key, Native.TextOf(h), UtcNow);
+                    if (ledger.Tracks(key)) ledger.Retitle(key, Native.TextOf(h), UtcNow);
                 };
                 // A tracked window going away brings the next beat forward to 40 ms instead of
                 // waiting up to 500 ms.
-                events.Gone = h => { if (registry.Tracks(h.ToInt64())) soon.Start(); };
+                events.Gone = h => { if (ledger.Tracks(h.ToInt64())) soon.Start(); };
             }
 
             BuildMenu();
@@ -167,14 +167,14 @@ namespace WindowFuneral
             // resumes it.
             if (source != null && shutdownGroup == 0)
             {
-                Scan scan = source.Read(registry.Handles);
+                Scan scan = source.Read(ledger.Handles);
                 if (scan.Exit) { ExitThread(); return; }
                 // A failed enumeration keeps the previous scan in last, so its Quiet, Work and
                 // Scale still apply and nobody is declared gone.
                 if (!scan.Unreadable)
                 {
                     last = scan;
-                    foreach (Death d in registry.Sync(UtcNow, scan.Eligible, scan.Lingering, scan.Foreground))
+                    foreach (Death d in ledger.Sync(UtcNow, scan.Eligible, scan.Lingering, scan.Foreground))
                     {
                         // Deaths are timed in real seconds, the same clock Take is asked with.
                         director.Add(d, Seconds);
@@ -374,7 +374,7 @@ namespace WindowFuneral
         /// <summary>At session end every remaining window is buried as one group.</summary>
         private void BuryForShutdown()
         {
-            List<Death> left = registry.BuryAll(UtcNow);
+            List<Death> left = ledger.BuryAll(UtcNow);
             // With nothing left, shutdownGroup stays 0 and there is nothing to undo.
             if (left.Count == 0) return;
             shutdownGroup = NextGroup();
