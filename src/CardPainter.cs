@@ -168,9 +168,8 @@ public static class CardPainter {
         float m = Margin * s, pad = Pad * s;
         float width = CardWidth(o) * s;
         float inner = width - 2 * pad;
-        // 64 is IconBox plus IconGap written out; changing either constant does not move the text
-        // column.
-        float textX = m + pad + 64 * s, textW = inner - 64 * s;
+        // The text column starts past the icon box and its gap.
+        float textX = m + pad + (IconBox + IconGap) * s, textW = inner - (IconBox + IconGap) * s;
         // Only single cards get the quoted one-line name and the larger name size.
         bool single = o.Kind == CardKind.Single;
 

@@ -45,7 +45,7 @@ namespace WindowFuneral
     /// </summary>
     public static class AltTabRule
     {
-        const int ToolWindow = 0x00000080;
+        internal const int ToolWindow = 0x00000080;
         const int AppWindow = 0x00040000;
         const int NoActivate = 0x08000000;
 
@@ -180,7 +180,7 @@ namespace WindowFuneral
             cloaked = false;
             if (!Native.IsWindowVisible(h)) return false;
             int ex = Native.GetWindowLong(h, Native.GWL_EXSTYLE);
-            if ((ex & 0x00000080) != 0) return false;   // WS_EX_TOOLWINDOW, settled without reading what owns it.
+            if ((ex & AltTabRule.ToolWindow) != 0) return false;   // WS_EX_TOOLWINDOW, settled without reading what owns it.
             bool owned = Native.GetWindow(h, Native.GW_OWNER) != IntPtr.Zero;
             cls = Native.ClassOf(h);
             cloaked = Native.IsCloaked(h);
