@@ -38,7 +38,7 @@ namespace WindowFuneral
 
 		private static string Safe(string s)
 		{
-			// '\t' is the separator.    If we keep it, a single record becomes two and every field after it loses its place.
+			// '\t' is the separator. If we keep it, a single record becomes two and every field after it loses its place.
 			if (string.IsNullOrEmpty(s)) return "";
 			// ReadAllLines also splits on a lone '\r' or '\n', so those are replaced as well as
 			// the tab.
@@ -116,7 +116,7 @@ namespace WindowFuneral
 			try
 			{
 				Directory.CreateDirectory(folder);
-				// Group by file.    Shutdown can carry a whole day of graves at once.
+				// Group by file. Shutdown can carry a whole day of graves at once.
 				Dictionary<string, StringBuilder> files = new Dictionary<string, StringBuilder>();
 				foreach (Grave g in graves)
 				{
@@ -146,7 +146,7 @@ namespace WindowFuneral
 			return false;
 		}
 
-		/// <summary>All graves of one day, in the order of the file.    Empty: no file or no good records.</summary>
+		/// <summary>All graves of one day, in the order of the file. Empty: no file or no good records.</summary>
 		public List<Grave> Day(DateTime day)
 		{
 			List<Grave> list = new List<Grave>();
@@ -275,7 +275,7 @@ namespace WindowFuneral
 		}
 
 		/// <summary>Deletes every day's file.</summary>
-		/// <returns>Days removed.    A day whose file is locked right now keeps its file.</returns>
+		/// <returns>Days removed. A day whose file is locked right now keeps its file.</returns>
 		public int Clear()
 		{
 			int removed = 0;

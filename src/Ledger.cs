@@ -103,7 +103,7 @@ namespace WindowFuneral
 
         // --------------------------------------------------------------------
 
-        /// <summary>One enumeration pass.    Returns the obituaries that need a coffin.</summary>
+        /// <summary>One enumeration pass. Returns the obituaries that need a coffin.</summary>
         /// <param name="eligible">Top-level windows that count as a window, in no particular order.</param>
         public List<Death> Sync(DateTime now, IList<WinInfo> eligible, ICollection<long> lingering, long foreground)
         {
@@ -119,8 +119,8 @@ namespace WindowFuneral
                     Life l;
                     if (lives.TryGetValue(w.Hwnd, out l))
                     {
-                        // The executable is part of identity.    Windows recycles handles, so a
-                        // handle may now belong to a different window.    A mismatch means the
+                        // The executable is part of identity. Windows recycles handles, so a
+                        // handle may now belong to a different window. A mismatch means the
                         // old one died: it is not marked as seen and is buried in this pass.
                         if (l.Exe != Naming.CleanExe(w.Exe)) continue;
                         // Reached only when the executable matches. A recycled handle's new owner
@@ -229,7 +229,7 @@ namespace WindowFuneral
         }
 
         /// <summary>
-        /// "Whichever name it bore longest".    Held time is what decides the grave name:
+        /// "Whichever name it bore longest". Held time is what decides the grave name:
         /// transient titles collect seconds and cannot outweigh a name the window kept.
         /// Renames still counts every change.
         /// A pathological stream of unique titles cannot grow the map without bound.

@@ -6,7 +6,7 @@ namespace WindowFuneral
     /// <summary>
     /// Lines by topic.
     /// </summary>
-    /// <remarks>One place names them.    The handling code never writes a line; it asks this book.</remarks>
+    /// <remarks>One place names them. The handling code never writes a line; it asks this book.</remarks>
     public sealed class LineBook
     {
         public static LineBook Builtin()
@@ -59,7 +59,7 @@ namespace WindowFuneral
             }
         }
 
-        /// <summary>No line repeats while a fresh one is left; once all are recent, the one used longest ago comes back.    Recent keeps at most RecentSize lines.</summary>
+        /// <summary>No line repeats while a fresh one is left; once all are recent, the one used longest ago comes back. Recent keeps at most RecentSize lines.</summary>
         public const int RecentSize = 40;
         public string Pick(string key, Random rng, List<string> recent)
         {

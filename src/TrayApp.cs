@@ -12,10 +12,6 @@ namespace WindowFuneral
     /// <summary>The tray application: hooks, the cards, the park.</summary>
     internal sealed class TrayApp : ApplicationContext
     {
-        /// <summary>
-        /// Group ids share one sequence; 0 is never issued by NextGroup and means "no group", both
-        /// for a single burial and for shutdownGroup.
-        /// </summary>
         private readonly Settings settings;
         private readonly Options options;
         private readonly Ledger ledger = new Ledger();
@@ -44,6 +40,10 @@ namespace WindowFuneral
         private DateTime countDay = DateTime.MinValue;
         private int todayCount;
         private int sample;
+        /// <summary>
+        /// Group ids share one sequence; 0 is never issued by NextGroup and means "no group", both
+        /// for a single burial and for shutdownGroup.
+        /// </summary>
         private long groupSeq;
         private long shutdownGroup;
         private DateTime shutdownDay;
@@ -485,7 +485,7 @@ namespace WindowFuneral
         private void ShowSample()
         {
             List<Obituary> list = Samples.Cards(eulogy);
-            // Cycles through all samples but the last two: with seven cards, indexes 0 to 4.
+            // Cycles through all samples but the last two: with eight cards, indexes 0 to 5.
             Show(list[sample++ % (list.Count - 2)]);
         }
 

@@ -128,7 +128,7 @@ namespace WindowFuneral
                 if (!byWindow.TryGetValue(key, out via) || via.Pid != pid) via = Describe(h);
                 fresh[key] = via;
                 // Our own windows stay cached but never become eligible.
-                if (via.Pid == OwnPid) continue;                    // Our own windows.
+                if (via.Pid == OwnPid) continue;
                 if (onlyPid != 0 && via.Pid != onlyPid) continue;   // Watching one process only.
 
                 WinInfo info = new WinInfo();
