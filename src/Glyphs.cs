@@ -17,9 +17,9 @@ public static class Glyphs {
     public static readonly Color StoneDark = Color.FromArgb(255, 156, 161, 175);
     public static readonly Color StoneEdge = Color.FromArgb(255, 74, 79, 95);
 
-    // Matches the park's anonymous stone, so a nameless window looks the same on a card.
-    private static readonly Color Nameless = Color.FromArgb(255, 0x9E, 0xA2, 0xB0);
-    private static readonly Color NamelessShade = Color.FromArgb(255, 0x7E, 0x84, 0x94);
+    // The anonymous stone, shared by the park and the cards, so a nameless window looks the same on both.
+    public static readonly Color Nameless = Color.FromArgb(255, 0x9E, 0xA2, 0xB0);
+    public static readonly Color NamelessShade = Color.FromArgb(255, 0x7E, 0x84, 0x94);
     private static readonly Color Groove = Color.FromArgb(255, 96, 102, 120);
 
     public static GraphicsPath RoundRect(float x, float y, float w, float h, float r) {

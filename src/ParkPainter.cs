@@ -230,8 +230,8 @@ namespace WindowFuneral
                 }
             }
 
-            Color body = d.Anonymous ? Color.FromArgb(255, 0x9E, 0xA2, 0xB0) : Glyphs.Stone;
-            Color shadow = d.Anonymous ? Color.FromArgb(255, 0x7E, 0x84, 0x94) : Glyphs.StoneDark;
+            Color body = d.Anonymous ? Glyphs.Nameless : Glyphs.Stone;
+            Color shadow = d.Anonymous ? Glyphs.NamelessShade : Glyphs.StoneDark;
             Glyphs.StoneBody(g, r, arch, body, shadow, 2 * s);
 
             if (tier == Tier.State)
